@@ -282,7 +282,7 @@ namespace VoxelDestroyerLauncher
                         string mp = p.MainModule.FileName;
                         // The trailing separator keeps a sibling folder such as game2 from
                         // matching. Processes whose module cannot be read are skipped.
-                        if (mp.StartsWith(gameDir + "\\", StringComparison.OrdinalIgnoreCase)) return true;
+                        if (mp.StartsWith(gameDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
                     }
                     catch { }
                 }
