@@ -300,10 +300,12 @@ public class LauncherTests : IDisposable
         {
             rs.StatusCode = 206; rs.AddHeader("Content-Range", "bytes " + a + "-" + (a + MiB - 1) + "/" + data.Length); rs.ContentLength64 = MiB;
             rs.OutputStream.Write(data, (int)a, 100000); rs.OutputStream.Flush();
-            Thread.Sleep(8000);
+            Thread.Sleep(15000);
         });
         string dest = Path.Combine(dir, "f");
+        var sw = Stopwatch.StartNew();
         Call("Download", Sha(data), dest, (long)data.Length, 0L, (long)data.Length, "");
+        Assert.InRange(sw.ElapsedMilliseconds, 0, 10000); // cut after 4 s with no data, long before the server goes on
         Assert.Equal(data, File.ReadAllBytes(dest));
         Assert.Contains(MiB + 100000 + "-" + (2 * MiB - 1), log);
     }
