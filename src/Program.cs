@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -182,8 +183,11 @@ namespace VoxelDestroyerLauncher
                 todo.Add(f); todoBytes += f.Size;
             }
 
-            // 3) 업데이트 적용
-            if (todo.Count > 0)
+            // 3) 업데이트 적용. A list that only drops files also counts, so their clean-up below
+            // is not skipped while the rewritten state forgets them.
+            var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var f in files) keep.Add(f.Path);
+            if (todo.Count > 0 || state.Keys.Any(k => !keep.Contains(k.Split('|')[0])))
             {
                 while (GameRunning())
                 {
@@ -222,8 +226,6 @@ namespace VoxelDestroyerLauncher
                         if (todo.FindAll(x => x.Sha == f.Sha).Count > 1) File.Copy(src, dst); else File.Move(src, dst); // 같은 내용의 파일이 두 곳이면 복사
                     }
                     // 배포 목록에서 사라진 파일 정리 (상태 파일 적힌 것만, 게임이 쓰는 데이터는 건드리지 않음)
-                    var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var f in files) keep.Add(f.Path);
                     // Only paths recorded by the previous run can be deleted, so files the game
                     // created itself are never touched.
                     foreach (var key in state.Keys)
@@ -428,8 +430,9 @@ namespace VoxelDestroyerLauncher
             };
             var threads = new List<Thread>();
             // No more threads than Workers or queued pieces, and at least one even when nothing is
-            // queued, so the loop below ends promptly.
-            for (int i = 0; i < Math.Min(Workers, Math.Max(1, todo.Count)); i++) { var t = new Thread(work); t.IsBackground = true; threads.Add(t); t.Start(); }
+            // queued, so the loop below ends promptly. The count is taken once, as started workers
+            // already take pieces off the queue.
+            for (int i = 0, nw = Math.Min(Workers, Math.Max(1, todo.Count)); i < nw; i++) { var t = new Thread(work); t.IsBackground = true; threads.Add(t); t.Start(); }
             // The stall clock starts once the workers exist, not at Stopwatch creation.
             lastProgress = sw.ElapsedMilliseconds;
 
