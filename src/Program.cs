@@ -281,10 +281,9 @@ namespace VoxelDestroyerLauncher
                 {
                     try
                     {
-                        string mp = p.MainModule.FileName;
                         // The trailing separator keeps a sibling folder such as game2 from
                         // matching. Processes whose module cannot be read are skipped.
-                        if (mp.StartsWith(gameDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
+                        if (p.MainModule.FileName.StartsWith(gameDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
                     }
                     catch { }
                 }
@@ -306,7 +305,7 @@ namespace VoxelDestroyerLauncher
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = 8000; req.ReadWriteTimeout = 15000;
             req.UserAgent = "VoxelDestroyerLauncher";
-            using (var resp = (HttpWebResponse)req.GetResponse())
+            using (var resp = req.GetResponse())
             using (var s = resp.GetResponseStream()) using (var ms = new MemoryStream())
             { s.CopyTo(ms); return ms.ToArray(); }
         }
@@ -398,7 +397,7 @@ namespace VoxelDestroyerLauncher
                             int r;
                             // Reads are capped at the remaining length so a piece never writes
                             // into its neighbour.
-                            while (n0 < length && (r = s.Read(buf, 0, (int)Math.Min((long)buf.Length, length - n0))) > 0)
+                            while (n0 < length && (r = s.Read(buf, 0, (int)Math.Min(buf.Length, length - n0))) > 0)
                             {
                                 f.Write(buf, 0, r);
                                 n0 += r;
@@ -487,7 +486,7 @@ namespace VoxelDestroyerLauncher
         /// Only the last piece can be shorter than Piece. Example: size 2621440, k = 2 gives
         /// 2621440 - 2097152 = 524288.
         /// </summary>
-        static long PieceLen(int k, long size) { return Math.Min(Piece, size - (long)k * Piece); }
+        static long PieceLen(int k, long size) { return Math.Min(Piece, size - k * Piece); }
 
         static string HashFile(string path)
         {
