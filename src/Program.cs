@@ -372,7 +372,7 @@ namespace VoxelDestroyerLauncher
                         if (fatal != null || todo.Count == 0) break;
                         piece = todo.Dequeue(); active++;
                     }
-                    long offset, length, n0 = 0;
+                    long offset, length, got = 0;
                     // Resume inside the piece after bytes kept from earlier aborted attempts;
                     // pieceHave only grows under gate.
                     lock (gate) { offset = piece * Piece + pieceHave[piece]; length = PieceLen(piece, size) - pieceHave[piece]; }
@@ -397,15 +397,15 @@ namespace VoxelDestroyerLauncher
                             int r;
                             // Reads are capped at the remaining length so a piece never writes
                             // into its neighbour.
-                            while (n0 < length && (r = s.Read(buf, 0, (int)Math.Min(buf.Length, length - n0))) > 0)
+                            while (got < length && (r = s.Read(buf, 0, (int)Math.Min(buf.Length, length - got))) > 0)
                             {
                                 f.Write(buf, 0, r);
-                                n0 += r;
+                                got += r;
                                 long now = sw.ElapsedMilliseconds;
                                 lock (gate) { me.LastData = now; me.WindowBytes += r; haveBytes += r; lastProgress = now; }
                             }
                         }
-                        ok = n0 == length;
+                        ok = got == length;
                     }
                     catch (Exception ex) { if (!(ex is WebException || ex is IOException || ex is ObjectDisposedException)) lock (gate) fatal = ex; }
                     // On failure the bytes received are kept in pieceHave and the piece goes back
@@ -419,7 +419,7 @@ namespace VoxelDestroyerLauncher
                             try { File.WriteAllBytes(partsPath, done); }
                             catch { }
                         }
-                        else { pieceHave[piece] += n0; todo.Enqueue(piece); retries++; if (n0 == 0) fails++; else fails = 0; }
+                        else { pieceHave[piece] += got; todo.Enqueue(piece); retries++; if (got == 0) fails++; else fails = 0; }
                     }
                     // Backoff grows 150 ms per consecutive empty attempt, capped at 3 s. Example:
                     // 5 empty tries wait 750 ms.
@@ -435,8 +435,8 @@ namespace VoxelDestroyerLauncher
             // The stall clock starts once the workers exist, not at Stopwatch creation.
             lastProgress = sw.ElapsedMilliseconds;
 
-            double px = 0, ax = -1;
-            long x = haveBytes;
+            double lastSec = 0, mbPerSec = -1;
+            long lastHave = haveBytes;
             while (true)
             {
                 bool any = false; foreach (var t in threads) if (t.IsAlive) { any = true; break; }
@@ -463,11 +463,11 @@ namespace VoxelDestroyerLauncher
                     h = haveBytes; rr = retries;
                 }
                 double sec = now / 1000.0;
-                // Speed is averaged over at least 1.5 s; ax stays -1 until the first window, so no
-                // speed is shown before then.
-                if (sec - px >= 1.5) { ax = (h - x) / 1048576.0 / (sec - px); x = h; px = sec; }
+                // Speed is averaged over at least 1.5 s; mbPerSec stays -1 until the first window, so
+                // no speed is shown before then.
+                if (sec - lastSec >= 1.5) { mbPerSec = (h - lastHave) / 1048576.0 / (sec - lastSec); lastHave = h; lastSec = sec; }
                 Progress(doneBefore + h, total);
-                var speed = ax >= 0 ? string.Format("  {0:0.0} MB/s", ax) : "";
+                var speed = mbPerSec >= 0 ? string.Format("  {0:0.0} MB/s", mbPerSec) : "";
                 var retry = rr > 0 ? string.Format("  · 느린 연결 {0}번 다시 이음", rr) : "";
                 Say(string.Format("{0}\n{1:0.0} / {2:0.0} MB  (전체 {3:0.0} / {4:0.0} MB){5}{6}", label, h / 1048576.0, size / 1048576.0, (doneBefore + h) / 1048576.0, total / 1048576.0, speed, retry));
             }
