@@ -85,7 +85,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J1_J3_PublisherBuildReadsSettingRefusesStandInListAndRunsInstalledGame()
+    public void PublisherBuildReadsSettingRefusesStandInListAndRunsInstalledGame()
     {
         File.WriteAllText(Path.Combine(pub, "new.dat"), "only in the refused list");
         UpdateServer.Publish(pub, site, "1", "VoxelDestroyer.exe", null);
@@ -100,7 +100,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J5_J7_InstallsGameThenFetchesOnlyWhatChanged()
+    public void InstallsGameThenFetchesOnlyWhatChanged()
     {
         Directory.CreateDirectory(Path.Combine(pub, "sub dir"));
         File.WriteAllBytes(Path.Combine(pub, "big.dat"), Random(2 * MiB + 5));
@@ -130,7 +130,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J4_SelfUpdateReplacesLauncherAndRestartsItWithSameArguments()
+    public void SelfUpdateReplacesLauncherAndRestartsItWithSameArguments()
     {
         UpdateServer.Publish(pub, site, "1", "VoxelDestroyer.exe", SrcLauncher);
         Install(KeyedLauncher, true);
@@ -142,7 +142,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J2_MaintenanceShowsMessageAndDoesNotRunGame()
+    public void MaintenanceShowsMessageAndDoesNotRunGame()
     {
         UpdateServer.Publish(pub, site, "1", "VoxelDestroyer.exe", null);
         Install(SrcLauncher, true);
@@ -163,7 +163,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void J6_GameRunningSeesOnlyProcessesUnderGameFolder()
+    public void GameRunningSeesOnlyProcessesUnderGameFolder()
     {
         InProcess();
         string game2 = Path.Combine(install, "game2");
